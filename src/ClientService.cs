@@ -50,7 +50,7 @@ namespace ClientService
             // folders resolve beside the executable and not against the service's working
             // directory. For example, "C:\Svc\ClientService.exe" gives "C:\Svc".
             ServicePath = this.GetType().Assembly.GetLoadedModules()[0].FullyQualifiedName;
-            ServicePath = ServicePath.Substring(0, ServicePath.LastIndexOf(@"\"));
+            ServicePath = ServicePath.Substring(0, ServicePath.LastIndexOf(Path.DirectorySeparatorChar));
             InitializeComponent();
             //得到读取配置文件的对象
             InitalContextInfo();
@@ -88,7 +88,7 @@ namespace ClientService
                 xmlDocument = new XmlDocument();
                 // Expected layout is a root UpDownServices element with children carrying
                 // Value="ClientConfig". Their own children carry key/value attribute pairs.
-                xmlDocument.Load(ServicePath + "\\FileServices.xml");
+                xmlDocument.Load(Path.Combine(ServicePath, "FileServices.xml"));
                 XmlNodeList nodeList, childNodeList;
                 XmlNode node, childNode;
                 XmlElement element, childElement;
@@ -113,7 +113,7 @@ namespace ClientService
                             {
                                 // The value is a file name relative to ServicePath. For example,
                                 // "data.mdb" gives "Data Source=C:\Svc\data.mdb".
-                                SqlconnectionString = @"Data Source=" + ServicePath + "\\" + childElement.GetAttribute("value");
+                                SqlconnectionString = @"Data Source=" + Path.Combine(ServicePath, childElement.GetAttribute("value"));
                             }
                             if (childKey == "WebServiceUrl")
                             {
@@ -187,11 +187,11 @@ namespace ClientService
                             long FileSize = long.Parse(row["FileSize"].ToString());
                             int Totaloffset = int.Parse(row["Totaloffset"].ToString());
 
-                            if (!System.IO.Directory.Exists(ServicePath + @"\DownLoaderStorage"))
+                            if (!System.IO.Directory.Exists(Path.Combine(ServicePath, "DownLoaderStorage")))
                             {
-                                System.IO.Directory.CreateDirectory(ServicePath + @"\DownLoaderStorage");
+                                System.IO.Directory.CreateDirectory(Path.Combine(ServicePath, "DownLoaderStorage"));
                             }
-                            string strPath = ServicePath + @"\DownLoaderStorage\" + FileName;
+                            string strPath = Path.Combine(ServicePath, "DownLoaderStorage", FileName);
                             string filepathurl = row["FilePath"].ToString();
                             string requestUser = row["RuquestUser"].ToString();
                             // With no local file the download starts from byte 0. The next pass
@@ -417,16 +417,16 @@ namespace ClientService
         /// <param name="StrUrl">文件url</param>
         public virtual void DownFile(string StrUrl)
         {
-            if (!System.IO.Directory.Exists(ServicePath + @"\DownLoaderStorage"))
+            if (!System.IO.Directory.Exists(Path.Combine(ServicePath, "DownLoaderStorage")))
             {
-                System.IO.Directory.CreateDirectory(ServicePath + @"\DownLoaderStorage");
+                System.IO.Directory.CreateDirectory(Path.Combine(ServicePath, "DownLoaderStorage"));
             }
-            string storagePath = Path.GetFullPath(ServicePath + @"\DownLoaderStorage");
+            string storagePath = Path.GetFullPath(Path.Combine(ServicePath, "DownLoaderStorage"));
             string StrFileName = Path.GetFullPath(Path.Combine(storagePath, StrUrl.Substring(StrUrl.LastIndexOf(@"/") + 1)));
             // Names that resolve outside the storage folder, such as ".." segments or rooted
-            // paths, are skipped. The trailing backslash stops a sibling like "DownLoaderStorage2"
+            // paths, are skipped. The trailing separator stops a sibling like "DownLoaderStorage2"
             // from matching the prefix.
-            if (!StrFileName.StartsWith(storagePath.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase))
+            if (!StrFileName.StartsWith(storagePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return;
 
             DownFile(StrFileName, StrUrl);
@@ -655,7 +655,7 @@ namespace ClientService
                         // Assembly paths are relative to ServicePath. The type needs a
                         // parameterless constructor and a method AfterTansfer(string, string,
                         // bool). One failure stops the remaining handlers.
-                        Assembly asm = Assembly.LoadFrom(ServicePath+"\\"+strAssembly);
+                        Assembly asm = Assembly.LoadFrom(Path.Combine(ServicePath, strAssembly));
                         
                         #region 使用
                         Type Ts = asm.GetType(strMethodName);
