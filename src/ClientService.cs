@@ -201,12 +201,12 @@ namespace ClientService
                                 try
                                 {
                                     if (string.IsNullOrEmpty(filepathurl))
-                                        return;
+                                        continue;
                                     DownFile(filepathurl);
                                 }
                                 catch
                                 {
-                                    StartMonitor();
+                                    // The next pass tries this row again.
                                 }
                             }
                             else
@@ -256,14 +256,14 @@ namespace ClientService
                                     try
                                     {
                                         if (string.IsNullOrEmpty(filepathurl))
-                                            return;
+                                            continue;
                                         // The file is partial, so DownFile reopens it and requests
                                         // only the remaining range.
                                         DownFile(filepathurl);
                                     }
                                     catch
                                     {
-                                        StartMonitor();
+                                        // The next pass tries this row again.
                                     }
                                 }
                             }
@@ -273,7 +273,7 @@ namespace ClientService
                 }
                 catch
                 {
-                    StartMonitor();
+                    // The loop goes on, and the next pass tries again.
                 }
                 //上传
                 try
@@ -300,7 +300,7 @@ namespace ClientService
                 }
                 catch
                 {
-                    StartMonitor();
+                    // The loop goes on, and the next pass tries again.
                 }
                 try
                 {

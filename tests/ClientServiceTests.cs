@@ -94,6 +94,21 @@ namespace ClientService.Tests
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(Served, "Upload", "up.bin")));
         }
 
+        // A row with no URL is passed over, and a pass that fails (here on a table that is not
+        // there yet) is retried by the next one.
+        [Fact]
+        public void PollingGoesOnPastAnEmptyUrlAndAFailedPass()
+        {
+            DataBaseService.ExecuteSql("DROP TABLE FileInfo");
+            Run(() => Done(Rows()["a.bin"]), () =>
+            {
+                Thread.Sleep(1000);
+                DataBaseService.ExecuteSql(File.ReadAllText(Path.Combine(Dir, "FileInfo.sql")));
+                Insert("empty", "empty.bin", 10, "", "Down", 0);
+                Serve("a.bin", 3000);
+            });
+        }
+
         [Fact]
         public void HandlersGetTheDownloadAndBadEntriesAreSkipped()
         {
@@ -167,10 +182,11 @@ namespace ClientService.Tests
             return row["IfTransferd"].ToString() == "1" && row["Mergeing"].ToString() == "1";
         }
 
-        void Run(Func<bool> finished)
+        void Run(Func<bool> finished, Action started = null)
         {
             service = new TestService();
             service.Start();
+            started?.Invoke();
             for (int i = 0; i < 150 && !finished(); i++)
                 Thread.Sleep(200);
             Assert.True(finished());
