@@ -294,7 +294,7 @@ namespace ClientService
                         // from the beginning.
                         System.Xml.XmlDocument resultDoc = FileUtility.WebSvcCaller.QueryPostWebService(WebServiceUrl, "Uploadlen", paramHash);
                         long.TryParse(resultDoc.DocumentElement.InnerText, out startoffset);
-                        long FileSize = int.Parse(row["FileSize"].ToString());
+                        long FileSize = long.Parse(row["FileSize"].ToString());
                         GoOnUpFile(FilePath, (int)FileSize, Guid, startoffset);
                     }
                 }
@@ -521,13 +521,15 @@ namespace ClientService
                             else
                             {
                                 // The server rejected the chunk, so its current length is fetched
-                                // again and a nested call resumes from that offset.
+                                // again and a nested call resumes from that offset, and finishes the
+                                // upload in place of this call.
                                 long Uploadlen = 0;
                                 paramHash = new Hashtable();
                                 paramHash["FileName"] = fileName;
                                 resultDoc = FileUtility.WebSvcCaller.QueryPostWebService(WebServiceUrl, "Uploadlen", paramHash);                               
                                 long.TryParse(resultDoc.DocumentElement.InnerText,out Uploadlen);
                                 GoOnUpFile(FilePath, FileSize, Fileid, Uploadlen);
+                                return;
                             }
 
                         }
@@ -537,9 +539,9 @@ namespace ClientService
                         fs.Close();
                         fs.Dispose();
                         FileUtility.ProcessSTA.ProStartApp(0, "上传出现异常,正在初始化后重新上传", fileName);
-                        // After an exception the nested call restarts from the offset this call
-                        // began with.
-                        GoOnUpFile(FilePath, FileSize, Fileid, startoffset);
+                        // After an exception the catch below returns the row to pending, and the
+                        // next pass resumes from the length the server holds.
+                        throw;
                     }
                     finally
                     {
@@ -550,11 +552,12 @@ namespace ClientService
                 }
                 catch
                 {
-                    // If the file cannot be opened, Mergeing returns to 0 so a later pass selects
-                    // the row again.
+                    // If the file cannot be opened or a chunk fails, Mergeing returns to 0 and the
+                    // row stays untransferred, so a later pass selects it again.
                     strsql = "Update FileInfo set Mergeing=0 where id='" + EscapeSqlValue(Fileid) + "'";
                     FileUtility.DataBaseService.connectionString = SqlconnectionString;
                     FileUtility.DataBaseService.ExecuteSql(strsql);
+                    return;
                 }
                 #endregion
                 // Sets IfTransferd=1 while Mergeing stays 1, which moves the row into the deletion

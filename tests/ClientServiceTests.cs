@@ -128,15 +128,37 @@ namespace ClientService.Tests
         }
 
         [Fact]
-        public void MissingUploadStaysPendingAndOthersGoOn()
+        public void MissingOrLockedUploadStaysPendingAndOthersGoOn()
         {
             Insert("gone", "gone.bin", 3000, Path.Combine(Dir, "gone.bin"), "Up", 0);
             byte[] data;
+            string locked = LocalUpload("locked.bin", 0, out data);
             LocalUpload("up.bin", 0, out data);
-            Run(() => Done(Rows()["up.bin"]));
-            DataRow gone = Rows()["gone"];
-            Assert.Equal("0", gone["IfTransferd"].ToString());
-            Assert.Equal("0", gone["Mergeing"].ToString());
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+                Run(() => Done(Rows()["up.bin"]));
+            foreach (string id in new[] { "gone", "locked.bin" })
+            {
+                DataRow row = Rows()[id];
+                Assert.Equal("0", row["IfTransferd"].ToString());
+                Assert.Equal("0", row["Mergeing"].ToString());
+            }
+        }
+
+        // FileSize past int's range. Both files are sparse, and the server holds all but 1000 bytes.
+        [Fact]
+        public void UploadTakesAFileOverTwoGigabytes()
+        {
+            long size = 3000000000;
+            string path = Path.Combine(Dir, "big.bin"), held = Path.Combine(Served, "Upload", "big.bin");
+            using (FileStream fs = File.Create(path))
+                fs.SetLength(size);
+            using (FileStream fs = File.Create(held))
+                fs.SetLength(size - 1000);
+            Insert("big.bin", "big.bin", size, path, "Up", 0);
+            Run(() => !File.Exists(path));
+            Assert.Equal(size.ToString(), Rows()["big.bin"]["Totaloffset"].ToString());
+            Assert.Equal(size, new FileInfo(held).Length);
+            File.Delete(held);
         }
 
         static void WriteSettings(string autoRuns)
