@@ -357,7 +357,8 @@ namespace ClientService
                 fsWrite = new System.IO.FileStream(StrFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
             }
-            
+            long iStartBytes = iBeginBytes;
+            WebResponse wp = null;
             try
             {
                 DateTime timeNow = System.DateTime.Now;
@@ -365,10 +366,10 @@ namespace ClientService
                 // The Range header is sent only when resuming. A fresh download requests the whole
                 // body.
                 if (iBeginBytes > 0)
-                    webReq.AddRange((int)iBeginBytes);                             //从已接受文件后继续下载
+                    webReq.AddRange(iBeginBytes);                             //从已接受文件后继续下载
                 System.IO.Stream sreader = webReq.GetResponse().GetResponseStream();
 
-                WebResponse wp = webReq.GetResponse();
+                wp = webReq.GetResponse();
                 // ContentLength is the length of this response body. For a ranged request that is
                 // the remaining part only, and it is -1 when the server does not send it.
                 float fileSize = wp.ContentLength;
@@ -379,9 +380,9 @@ namespace ClientService
                 {
                     fsWrite.Write(btArray, 0, intSize);                                   //写入文件
                     iBeginBytes += intSize;
-                    // Fraction between 0 and 1 for ProStartApp. For example, 512000 / 1024000
-                    // gives 0.5.
-                    float beginSize = (float)(iBeginBytes / (float)fileSize);//计算百分比
+                    // Fraction between 0 and 1 for ProStartApp, over the bytes already on disk plus
+                    // this body. For example, 512000 / 1024000 gives 0.5.
+                    float beginSize = (float)(iBeginBytes / (float)(iStartBytes + fileSize));//计算百分比
                     System.DateTime fileBegdownEnd = DateTime.Now;//结束时间
                     System.TimeSpan TS = fileBegdownEnd - fileBegdownCreate;//计算时间
                     double ms = TS.TotalSeconds;
@@ -389,7 +390,7 @@ namespace ClientService
                     // clock tick.
                     if (ms > 0)
                     {
-                        double speed = btArray.Length / ms;//速度
+                        double speed = (iBeginBytes - iStartBytes) / ms;//速度
                         // Converts bytes per second to KB per second. The ".##" format drops the
                         // leading zero, so 0.5 prints as ".5".
                         speed = speed / 1024;
@@ -406,9 +407,11 @@ namespace ClientService
             catch
             {
                 // On any failure the partial file is closed and kept, so the next pass resumes
-                // from its length.
+                // from its length. The response is closed too, so its connection is freed.
                 fsWrite.Close();
                 fsWrite.Dispose();
+                if (wp != null)
+                    wp.Close();
             }
         }
         /// <summary>
