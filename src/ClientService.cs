@@ -93,17 +93,16 @@ namespace ClientService
                 XmlNode node, childNode;
                 XmlElement element, childElement;
                 string strGet, childKey;//获取的值
-                nodeList = xmlDocument.SelectSingleNode("UpDownServices").ChildNodes;
+                nodeList = xmlDocument.SelectNodes("UpDownServices/*");
                 foreach (XmlNode xmlNode in nodeList)
                 {
                     node = (XmlNode)xmlNode;
-                    // Every child must be an element. A comment or text node fails the cast, and
-                    // the catch below then leaves the remaining settings unread.
+                    // Only element children are selected, so a comment or text node is passed over.
                     element = (XmlElement)node;
                     strGet = element.GetAttribute("Value");
                     if (strGet == "ClientConfig")
                     {
-                        childNodeList = element.ChildNodes;
+                        childNodeList = element.SelectNodes("*");
                         foreach (XmlNode itemChildNode in childNodeList)
                         {
                             childNode = (XmlNode)itemChildNode;
