@@ -90,23 +90,20 @@ namespace ClientService
                 // Value="ClientConfig". Their own children carry key/value attribute pairs.
                 xmlDocument.Load(Path.Combine(ServicePath, "FileServices.xml"));
                 XmlNodeList nodeList, childNodeList;
-                XmlNode node, childNode;
                 XmlElement element, childElement;
                 string strGet, childKey;//获取的值
                 nodeList = xmlDocument.SelectNodes("UpDownServices/*");
                 foreach (XmlNode xmlNode in nodeList)
                 {
-                    node = (XmlNode)xmlNode;
                     // Only element children are selected, so a comment or text node is passed over.
-                    element = (XmlElement)node;
+                    element = (XmlElement)xmlNode;
                     strGet = element.GetAttribute("Value");
                     if (strGet == "ClientConfig")
                     {
                         childNodeList = element.SelectNodes("*");
                         foreach (XmlNode itemChildNode in childNodeList)
                         {
-                            childNode = (XmlNode)itemChildNode;
-                            childElement = (XmlElement)childNode;
+                            childElement = (XmlElement)itemChildNode;
                             childKey = childElement.GetAttribute("key");
                             if (childKey == "SQLString")
                             {
@@ -217,7 +214,7 @@ namespace ClientService
                                 // handlers.
                                 if (FileSize <= file.Length)
                                 {
-                                    int result = FileUtility.DataBaseService.ExecuteSql(" update FileInfo set Mergeing=1 where id='" + EscapeSqlValue(Guid) + "'");
+                                    FileUtility.DataBaseService.ExecuteSql(" update FileInfo set Mergeing=1 where id='" + EscapeSqlValue(Guid) + "'");
                                     DoDataBaseBO(strPath, Guid, false, requestUser);
 
                                     #region 计算时间
@@ -360,7 +357,6 @@ namespace ClientService
             WebResponse wp = null;
             try
             {
-                DateTime timeNow = System.DateTime.Now;
                 System.Net.HttpWebRequest webReq = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(StrUrl);
                 // The Range header is sent only when resuming. A fresh download requests the whole
                 // body.
@@ -381,7 +377,7 @@ namespace ClientService
                     iBeginBytes += intSize;
                     // Fraction between 0 and 1 for ProStartApp, over the bytes already on disk plus
                     // this body. For example, 512000 / 1024000 gives 0.5.
-                    float beginSize = (float)(iBeginBytes / (float)(iStartBytes + fileSize));//计算百分比
+                    float beginSize = iBeginBytes / (iStartBytes + fileSize);//计算百分比
                     System.DateTime fileBegdownEnd = DateTime.Now;//结束时间
                     System.TimeSpan TS = fileBegdownEnd - fileBegdownCreate;//计算时间
                     double ms = TS.TotalSeconds;
@@ -473,8 +469,7 @@ namespace ClientService
                     try
                     {
                         FileUtility.ProcessSTA.ProStartApp(fileLength, "开始上传", fileName);
-                        long LengthEndar = fs.Length - startoffset;
-                        
+
                         // Each read returns at most 1024 bytes. A 2500-byte file is sent as 1024,
                         // 1024 and 452 bytes.
                         while ((ReadByte = fs.Read(ByteArray, 0, ByteArray.Length)) > 0)
@@ -486,8 +481,7 @@ namespace ClientService
                             // Only ReadByte bytes are copied, so the short last chunk carries no
                             // leftover bytes from the previous read.
                             mo.Write(ByteArray, 0, ReadByte);
-                            byte[] outBytes = new byte[mo.Length];
-                            outBytes = mo.ToArray();
+                            byte[] outBytes = mo.ToArray();
                             string encode = System.Convert.ToBase64String(outBytes);
                             Hashtable paramHash = new Hashtable();
                             paramHash["Postdata"] = encode;       
@@ -505,7 +499,7 @@ namespace ClientService
                                 ProDataBaseInfo(ReadByte, Fileid);
                                 // Progress is measured over the whole file. For example, position
                                 // 3072 of 10240 gives 0.3.
-                                float beginSize = (float)((float)fs.Position / (float)fs.Length);
+                                float beginSize = (float)fs.Position / fs.Length;
                                 #region 计算速度
                                 System.DateTime end = DateTime.Now;
                                 System.TimeSpan TS = end - begin;
@@ -612,7 +606,7 @@ namespace ClientService
             // stores 3072.
             string strsql = "Update FileInfo set Totaloffset=Totaloffset+" + ReadByte + " where id='" + EscapeSqlValue(FileId) + "'";
             FileUtility.DataBaseService.connectionString = SqlconnectionString;
-            int result = FileUtility.DataBaseService.ExecuteSql(strsql);
+            FileUtility.DataBaseService.ExecuteSql(strsql);
         }
         /// <summary>
         /// 转义SQL字符串中的单引号
@@ -637,7 +631,7 @@ namespace ClientService
             {
                 #region 更新数据库
                 FileUtility.DataBaseService.connectionString = SqlconnectionString;
-                int result = FileUtility.DataBaseService.ExecuteSql(" update FileInfo set IfTransferd=1 where id='" + EscapeSqlValue(Guid) + "'");
+                FileUtility.DataBaseService.ExecuteSql(" update FileInfo set IfTransferd=1 where id='" + EscapeSqlValue(Guid) + "'");
                 #endregion
 
                 #region 调用模型

@@ -75,7 +75,7 @@ namespace ClientService
                 service.SetValue("Description", "好搭档文件续传客户端服务。");
                 // 16 is own-process and 256 is interactive, written directly as 272.
                 service.SetValue("Type", 16 + 256); // 设置服务类型为交互式服务       
-                RegistryKey parameters = service.CreateSubKey("Parameters");
+                service.CreateSubKey("Parameters");
                 // The service is started right after installation.
                 serviceController1.Start();
             }
