@@ -367,8 +367,8 @@ namespace ClientService
                 wp = webReq.GetResponse();
                 // ContentLength is the length of this response body. For a ranged request that is
                 // the remaining part only, and it is -1 when the server does not send it.
-                float fileSize = wp.ContentLength;
-                FileUtility.ProcessSTA.ProStartApp(fileSize, "开始下载", StrFileName);
+                float contentLength = wp.ContentLength;
+                FileUtility.ProcessSTA.ProStartApp(contentLength, "开始下载", StrFileName);
                 byte[] btArray = new byte[DefaultOffset];                                   //1K缓存
                 int intSize = 0;
                 while ((intSize = sreader.Read(btArray, 0, btArray.Length)) > 0)        //如果未到文件结尾,继续下载
@@ -377,20 +377,20 @@ namespace ClientService
                     iBeginBytes += intSize;
                     // Fraction between 0 and 1 for ProStartApp, over the bytes already on disk plus
                     // this body. For example, 512000 / 1024000 gives 0.5.
-                    float beginSize = iBeginBytes / (iStartBytes + fileSize);//计算百分比
+                    float rate = iBeginBytes / (iStartBytes + contentLength);//计算百分比
                     System.DateTime fileBegdownEnd = DateTime.Now;//结束时间
                     System.TimeSpan TS = fileBegdownEnd - fileBegdownCreate;//计算时间
-                    double ms = TS.TotalSeconds;
+                    double seconds = TS.TotalSeconds;
                     // Guards against dividing by zero when the first chunk arrives within the same
                     // clock tick.
-                    if (ms > 0)
+                    if (seconds > 0)
                     {
-                        double speed = (iBeginBytes - iStartBytes) / ms;//速度
+                        double speed = (iBeginBytes - iStartBytes) / seconds;//速度
                         // Converts bytes per second to KB per second. The ".##" format drops the
                         // leading zero, so 0.5 prints as ".5".
                         speed = speed / 1024;
 
-                        FileUtility.ProcessSTA.ProStartApp(beginSize, "正在下载:\r\n当前传输速度:" + speed.ToString(".##") + "K/秒", StrFileName);
+                        FileUtility.ProcessSTA.ProStartApp(rate, "正在下载:\r\n当前传输速度:" + speed.ToString(".##") + "K/秒", StrFileName);
                     }
                 }
                 fsWrite.Close();
@@ -453,7 +453,7 @@ namespace ClientService
                 strsql = "Update FileInfo set Mergeing=1,Totaloffset=" + startoffset + " where id='" + EscapeSqlValue(Fileid) + "'";
                 FileUtility.DataBaseService.connectionString = SqlconnectionString;
                 FileUtility.DataBaseService.ExecuteSql(strsql);
-                bool IfTrue = false;
+                bool accepted = false;
                 FileInfo FileDetails = new FileInfo(FilePath);
                 long fileLength = FileDetails.Length;
                 try
@@ -489,26 +489,26 @@ namespace ClientService
                             System.Xml.XmlDocument resultDoc = FileUtility.WebSvcCaller.QueryPostWebService(WebServiceUrl, "UploadFile", paramHash);
                             // A reply that is neither "true" nor "false" parses as false and takes
                             // the resync branch.
-                            bool.TryParse(resultDoc.DocumentElement.InnerText, out IfTrue);
+                            bool.TryParse(resultDoc.DocumentElement.InnerText, out accepted);
                             #endregion
 
-                            if (IfTrue)
+                            if (accepted)
                             {
                                 // Totaloffset advances only after the server has accepted the
                                 // chunk.
                                 ProDataBaseInfo(ReadByte, Fileid);
                                 // Progress is measured over the whole file. For example, position
                                 // 3072 of 10240 gives 0.3.
-                                float beginSize = (float)fs.Position / fs.Length;
+                                float rate = (float)fs.Position / fs.Length;
                                 #region 计算速度
                                 System.DateTime end = DateTime.Now;
                                 System.TimeSpan TS = end - begin;
-                                double ms = TS.TotalSeconds;
-                                if (ms > 0)
+                                double seconds = TS.TotalSeconds;
+                                if (seconds > 0)
                                 {
-                                    double speed = ByteArray.Length / ms;
+                                    double speed = ByteArray.Length / seconds;
                                     speed = speed / 1024;
-                                    FileUtility.ProcessSTA.ProStartApp(beginSize, "正在上传:\r\n当前传输速度:" + speed.ToString(".##") + "K/秒", fileName);
+                                    FileUtility.ProcessSTA.ProStartApp(rate, "正在上传:\r\n当前传输速度:" + speed.ToString(".##") + "K/秒", fileName);
                                 }
                                 mo.Close();
                                 mo.Dispose();
@@ -650,14 +650,14 @@ namespace ClientService
                         if (arrayOne.Length < 2)
                             continue;
                         string strAssembly = arrayOne[0].Trim();
-                        string strMethodName = arrayOne[1].Trim();
+                        string strTypeName = arrayOne[1].Trim();
                         // Assembly paths are relative to ServicePath. The type needs a
                         // parameterless constructor and a method AfterTansfer(string, string,
                         // bool). One failure stops the remaining handlers.
                         Assembly asm = Assembly.LoadFrom(Path.Combine(ServicePath, strAssembly));
                         
                         #region 使用
-                        Type Ts = asm.GetType(strMethodName);
+                        Type Ts = asm.GetType(strTypeName);
                         //创建实例
                         System.Object obj = asm.CreateInstance(Ts.FullName);
                         //创建方法info
