@@ -73,8 +73,8 @@ namespace ClientService
                 RegistryKey services = currentControlSet.OpenSubKey("Services");
                 RegistryKey service = services.OpenSubKey(serviceInstaller1.ServiceName, true);
                 service.SetValue("Description", "好搭档文件续传客户端服务。");
-                // 16 is own-process and 256 is interactive, written directly as 272.
-                service.SetValue("Type", 16 + 256); // 设置服务类型为交互式服务       
+                // Written as an int (272), so the registry value is a DWORD.
+                service.SetValue("Type", (int)(ServiceType.Win32OwnProcess | ServiceType.InteractiveProcess)); // 设置服务类型为交互式服务       
                 service.CreateSubKey("Parameters");
                 // The service is started right after installation.
                 serviceController1.Start();
